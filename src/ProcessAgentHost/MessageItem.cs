@@ -1,0 +1,10 @@
+using System;
+
+namespace ProcessAgentHost
+{
+    public class MessageItem
+    {
+        public string Message = "";
+        public string Type = "";
+    }
+}
