@@ -132,6 +132,8 @@ namespace ClassNamedPipe
                     isEndOfMessage = IsEOM(MS);
                     if (isEndOfMessage == true)
                     {
+                        byte[] BufRead = MS.ToArray();
+                        long PosStart = BufRead.Length;
                         string[] filename = IsSendedFile(MS);
                         if (filename[0].Length > 0)
                         {
@@ -142,10 +144,20 @@ namespace ClassNamedPipe
                                 OnDataReceivedBytes(filenamebytes, filenamebytes.Length);
                         }
                         else
-                            if (OnDataReceivedBytes != null)
-                                OnDataReceivedBytes(MS.ToArray(), (int)MS.Length - LenghtEOM);
+                        {
+                            // Several messages may come in one read; a part after the last <EOM> waits for the rest.
+                            PosStart = 0;
+                            long PosEOM;
+                            while ((PosEOM = GetIndexStart(MS, PosStart, "<EOM>")) >= 0)
+                            {
+                                if (OnDataReceivedBytes != null)
+                                    OnDataReceivedBytes(BufRead.Skip((int)PosStart).ToArray(), (int)(PosEOM - PosStart));
+                                PosStart = PosEOM + LenghtEOM;
+                            }
+                        }
                         MS.Close();
                         MS = new MemoryStream();
+                        MS.Write(BufRead, (int)PosStart, BufRead.Length - (int)PosStart);
                         GC.Collect();
                     }
                 }

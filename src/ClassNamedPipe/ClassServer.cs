@@ -214,7 +214,10 @@ namespace ClassNamedPipe
                 PipeAccessRule par = new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
                 ps.AddAccessRule(par);
 
-                Server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MAXBUF, MAXBUF,ps);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    Server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MAXBUF, MAXBUF,ps);
+                else // Mono takes no PipeSecurity outside Windows
+                    Server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MAXBUF, MAXBUF);
                 Server.BeginWaitForConnection(new AsyncCallback(_OnClientConnect), null);
             }
             catch
@@ -269,6 +272,8 @@ namespace ClassNamedPipe
                     isEndOfMessage = IsEOM(MS);
                     if (isEndOfMessage == true)
                     {
+                        byte[] BufRead = MS.ToArray();
+                        long PosStart = BufRead.Length;
                         string[] filename = IsSendedFile(MS);
                         if (filename[0].Length > 0)
                         {
@@ -279,11 +284,21 @@ namespace ClassNamedPipe
                                 OnDataReceivedBytes(this, filenamebytes, filenamebytes.Length);
                         }
                         else
-                            if (OnDataReceivedBytes != null)
-                                OnDataReceivedBytes(this, MS.ToArray(), (int)MS.Length - LenghtEOM);
+                        {
+                            // Several messages may come in one read; a part after the last <EOM> waits for the rest.
+                            PosStart = 0;
+                            long PosEOM;
+                            while ((PosEOM = GetIndexStart(MS, PosStart, "<EOM>")) >= 0)
+                            {
+                                if (OnDataReceivedBytes != null)
+                                    OnDataReceivedBytes(this, BufRead.Skip((int)PosStart).ToArray(), (int)(PosEOM - PosStart));
+                                PosStart = PosEOM + LenghtEOM;
+                            }
+                        }
                         MS.Close();
                         MS.Dispose();
                         MS = new MemoryStream();
+                        MS.Write(BufRead, (int)PosStart, BufRead.Length - (int)PosStart);
                         GC.Collect();
                     }
                 }
