@@ -122,6 +122,7 @@ namespace ClassNamedPipe
                 if (bytesRead == 0)
                 {
                     // нулевой пакет=признак разрыва
+                    Connected = false;
                     if (OnClientDisconnect != null)
                         OnClientDisconnect();
                     return;
@@ -165,6 +166,7 @@ namespace ClassNamedPipe
             }
             catch (Exception e)
             {
+                Connected = false;
                 if (OnClientDisconnect != null)
                     OnClientDisconnect();
                 if (OnEvent != null)
@@ -228,7 +230,7 @@ namespace ClassNamedPipe
                             return memoryStream.Position - bytes.Length;
                     }
                     else
-                        count = 0;
+                        count = (bytes[0] == (byte)ev) ? 1 : 0;
                 }
             }
             return -1;
@@ -253,11 +255,11 @@ namespace ClassNamedPipe
                 if (Lenght < 0)
                     return;
 
-                BufferSend = AddEOM(BufferSend);
+                BufferSend = AddEOM(BufferSend.Skip(IndStart).Take(Lenght).ToArray());
                 Lenght = BufferSend.Length;
 
                 TimeoutSend.Reset();
-                Client.BeginWrite(BufferSend, IndStart, Lenght, new AsyncCallback(SendCallback), null);
+                Client.BeginWrite(BufferSend, 0, Lenght, new AsyncCallback(SendCallback), null);
                 TimeoutSend.WaitOne(TimeStampSend, false);
             }
             catch
@@ -310,6 +312,7 @@ namespace ClassNamedPipe
         }
         public void SendFile(string filename, byte[] prebuf)
         {
+            FileStream fileStream = null;
             try
             {
                 if (File.Exists(filename) == false)
@@ -328,7 +331,7 @@ namespace ClassNamedPipe
                 TimeoutSend.Reset();
                 Client.BeginWrite(EOF, 0, EOF.Length, new AsyncCallback(SendCallback), null);
                 TimeoutSend.WaitOne(TimeStampSend, false);
-                FileStream fileStream = new FileStream(filename, FileMode.Open);
+                fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 long lenghtfile = fileStream.Length;
                 int nRead;
                 byte[] BufRead = new byte[1000];
@@ -349,6 +352,8 @@ namespace ClassNamedPipe
             }
             catch
             {
+                if (fileStream != null)
+                    fileStream.Close();
             }
         }
 

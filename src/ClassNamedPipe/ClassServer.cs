@@ -94,8 +94,8 @@ namespace ClassNamedPipe
                     ClassServerPacket sp = ListServerPacket[i];
                     if (sp.Name == name)
                     {
-                        sp.Close();
                         ListServerPacket.RemoveAt(i);
+                        sp.Close();
                         break;
                     }
                 }
@@ -108,9 +108,12 @@ namespace ClassNamedPipe
         {
             try
             {
-                for (int i = 0; i < ListServerPacket.Count; i++)
+                // Убираются из списка до закрытия, чтобы разрыв связи не перезапустил их
+                ClassServerPacket[] list = ListServerPacket.ToArray();
+                ListServerPacket.Clear();
+                for (int i = 0; i < list.Length; i++)
                 {
-                    ListServerPacket[i].Close();
+                    list[i].Close();
                 }
             }
             catch
@@ -208,20 +211,23 @@ namespace ClassNamedPipe
                     Server = null;
                 }
                 MS = new MemoryStream();
-                // Установка доступа для всех
-                PipeSecurity ps = new PipeSecurity();
-                SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                PipeAccessRule par = new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
-                ps.AddAccessRule(par);
-
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    // Установка доступа только для текущего пользователя
+                    PipeSecurity ps = new PipeSecurity();
+                    SecurityIdentifier sid = WindowsIdentity.GetCurrent().User;
+                    PipeAccessRule par = new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow);
+                    ps.AddAccessRule(par);
                     Server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MAXBUF, MAXBUF,ps);
+                }
                 else // Mono takes no PipeSecurity outside Windows
                     Server = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MAXBUF, MAXBUF);
                 Server.BeginWaitForConnection(new AsyncCallback(_OnClientConnect), null);
             }
-            catch
+            catch (Exception e)
             {
+                if (OnEvent != null)
+                    OnEvent(e.ToString());
             }
 
         }
@@ -238,6 +244,8 @@ namespace ClassNamedPipe
             {
                 if (Server != null)
                     Server.Close();
+                // Сервер перезапускается, как после разрыва связи
+                DisconnectThisClient();
                 if (OnEvent != null)
                     OnEvent(e.ToString());
             }
@@ -377,7 +385,7 @@ namespace ClassNamedPipe
                             return memoryStream.Position - bytes.Length;
                     }
                     else
-                        count = 0;
+                        count = (bytes[0] == (byte)ev) ? 1 : 0;
                 }
             }
             return -1;
@@ -407,11 +415,11 @@ namespace ClassNamedPipe
                 if (Lenght <= 0)
                     return;
 
-                BufferSend = AddEOM(BufferSend);
+                BufferSend = AddEOM(BufferSend.Skip(IndStart).Take(Lenght).ToArray());
                 Lenght = BufferSend.Length;
 
                 TimeoutSend.Reset();
-                Server.BeginWrite(BufferSend, IndStart, Lenght, new AsyncCallback(SendCallback), null);
+                Server.BeginWrite(BufferSend, 0, Lenght, new AsyncCallback(SendCallback), null);
                 TimeoutSend.WaitOne(TimeStampSend, false);
             }
             catch
@@ -463,6 +471,7 @@ namespace ClassNamedPipe
         }
         public void SendFile(string filename, byte[] prebuf)
         {
+            FileStream fileStream = null;
             try
             {
                 if (File.Exists(filename) == false)
@@ -481,7 +490,7 @@ namespace ClassNamedPipe
                 TimeoutSend.Reset();
                 Server.BeginWrite(EOF, 0, EOF.Length, new AsyncCallback(SendCallback), null);
                 TimeoutSend.WaitOne(TimeStampSend, false);
-                FileStream fileStream = new FileStream(filename, FileMode.Open);
+                fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 long lenghtfile = fileStream.Length;
                 int nRead;
                 byte[] BufRead = new byte[1000];
@@ -502,6 +511,8 @@ namespace ClassNamedPipe
             }
             catch
             {
+                if (fileStream != null)
+                    fileStream.Close();
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace ProcessAgentHost
@@ -92,9 +94,10 @@ namespace ProcessAgentHost
         SynchronizedCollection<MessageItem> ListSendMessages = new SynchronizedCollection<MessageItem>();
         /// <summary>
         /// Holds one source type per message forwarded to the browser, oldest first. The browser's
-        /// next message is routed to the pipe at the head of this queue.
+        /// next message is routed to the pipe at the head of this queue. ServerThreadProcessed adds to
+        /// it and the browser's thread takes from it, so it is a concurrent queue.
         /// </summary>
-        Queue<String> ListTypes = new Queue<string>();
+        ConcurrentQueue<String> ListTypes = new ConcurrentQueue<string>();
 
         internal void Stop()
         {
@@ -226,8 +229,9 @@ namespace ProcessAgentHost
         /// <summary>
         /// Writes one frame: a 4-byte byte count, least significant byte first, then the UTF-8
         /// body. For example, "{}" becomes 02 00 00 00 7B 7D. The count is in UTF-8 bytes, not
-        /// characters.
+        /// characters. Both threads call it, so one frame is written at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SendMessage(string message)
         {
             byte[] bufferText = System.Text.Encoding.UTF8.GetBytes(message);
@@ -313,7 +317,7 @@ namespace ProcessAgentHost
                     {
                         // Otherwise the message goes back to the pipe that sent the oldest
                         // forwarded message.
-                        sType = ListTypes.Dequeue();
+                        ListTypes.TryDequeue(out sType);
                     }
 
                     if (sType == "Explorer")

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using ClassNamedPipe;
 using Newtonsoft.Json;
 using Xunit;
@@ -21,6 +22,14 @@ namespace ProcessAgentHost.Tests
         {
             using (ClassHostProcess oHost = new ClassHostProcess(ClassHostProcess.NewConfigHome()))
             {
+                // Greetings and pipe messages that the host writes at the same time stay whole frames.
+                ClassClient oClient = ClassHostProcess.Connect("ProcessAgentHost", new BlockingCollection<string>());
+                new Thread(() => { for (int i = 0; i < 50; i++) oClient.Send(JsonConvert.SerializeObject(new[] { "1", "{\"requestId\":\"1\"}" })); }).Start();
+                for (int i = 0; i < 3000; i++)
+                    oHost.Send(Greeting);
+                for (int i = 0; i < 3050; i++)
+                    Assert.Contains(oHost.Receive(), new[] { Greeting, "{\"requestId\":\"1\"}" });
+
                 oHost.Send("not json");
                 oHost.Send(Greeting);
                 Assert.Equal(Greeting, oHost.Receive());
@@ -40,6 +49,9 @@ namespace ProcessAgentHost.Tests
 
             using (ClassHostProcess oHost = new ClassHostProcess(sConfigHome))
             {
+                // Under Mono, a host whose input ends while it is still starting may abort.
+                oHost.Send(Greeting);
+                Assert.Equal(Greeting, oHost.Receive());
                 Assert.Equal(0, oHost.End());
                 string[] files = Directory.GetFiles(Path.Combine(sPathLog, DateTime.Now.ToString("yyyy_MM_dd")));
                 Assert.Single(files);

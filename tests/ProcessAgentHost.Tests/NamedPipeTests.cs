@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using ClassNamedPipe;
 using Xunit;
@@ -52,6 +53,12 @@ namespace ProcessAgentHost.Tests
             for (int i = 0; i < 20; i++)
                 Assert.Equal("to client " + i, ClassHostProcess.Take(AtClient));
 
+            // Part of a buffer, ending in the first character of <EOM>.
+            oClient.Send(Encoding.UTF8.GetBytes("[to server<]"), 1, 10);
+            Assert.Equal("to server<", ClassHostProcess.Take(AtServer));
+            oServer["TestPipeMessages"].Send(Encoding.UTF8.GetBytes("[to client<]"), 1, 10);
+            Assert.Equal("to client<", ClassHostProcess.Take(AtClient));
+
             oClient.DisconnectFromServer();
             oServer.StopServer();
         }
@@ -64,6 +71,8 @@ namespace ProcessAgentHost.Tests
             File.WriteAllBytes(sFile, bytes);
             ClassServer oServer = StartServer("TestPipeFiles");
             ClassClient oClient = Connect("TestPipeFiles");
+            // A file that another reader holds open is sent all the same.
+            FileStream oReader = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 
             oClient.SendFile(sFile, "upload");
             Assert.Equal(bytes, File.ReadAllBytes(ClassHostProcess.Take(FilesAtServer)));
@@ -72,6 +81,7 @@ namespace ProcessAgentHost.Tests
             Assert.Equal(bytes, File.ReadAllBytes(ClassHostProcess.Take(FilesAtClient)));
             Assert.Equal("download", ClassHostProcess.Take(AtClient));
 
+            oReader.Close();
             oClient.DisconnectFromServer();
             oServer.StopServer();
         }
@@ -80,24 +90,38 @@ namespace ProcessAgentHost.Tests
         public void Disconnect_IsRaised_AndThePipeListensAgain()
         {
             ClassServer oServer = StartServer("TestPipeReconnect");
-            ManualResetEvent Disconnected = new ManualResetEvent(false);
+            AutoResetEvent Disconnected = new AutoResetEvent(false);
             oServer.OnClientDisconnect += serverpacket => Disconnected.Set();
+            // The second client is dropped by a connect handler that throws.
+            int iConnects = 0;
+            oServer.OnClientConnect += serverpacket => { if (++iConnects == 2) throw new InvalidOperationException("connect handler"); };
             ClassClient oFirst = Connect("TestPipeReconnect");
             oFirst.Send("first");
             Assert.Equal("first", ClassHostProcess.Take(AtServer));
             NamedPipeServerStream oOld = oServer["TestPipeReconnect"].Server;
             oFirst.DisconnectFromServer();
-            Assert.True(Disconnected.WaitOne(10000), "no OnClientDisconnect");
-            // Under Mono the old pipe takes connections until the server has made the new one.
-            for (int i = 0; i < 100 && (oServer["TestPipeReconnect"].Server ?? oOld) == oOld; i++)
-                Thread.Sleep(100);
+            WaitForNewServer(oServer["TestPipeReconnect"], oOld, Disconnected);
+
+            oOld = oServer["TestPipeReconnect"].Server;
+            Connect("TestPipeReconnect");
+            WaitForNewServer(oServer["TestPipeReconnect"], oOld, Disconnected);
 
             ClassClient oSecond = Connect("TestPipeReconnect");
             oSecond.Send("second");
             Assert.Equal("second", ClassHostProcess.Take(AtServer));
 
-            oSecond.DisconnectFromServer();
+            // Stopped with a client on it, the pipe leaves the server.
             oServer.StopServer();
+            Assert.Equal(0, oServer.Count);
+            oSecond.DisconnectFromServer();
+        }
+
+        static void WaitForNewServer(ClassServerPacket serverpacket, NamedPipeServerStream oOld, WaitHandle Disconnected)
+        {
+            Assert.True(Disconnected.WaitOne(10000), "no OnClientDisconnect");
+            // Under Mono the old pipe takes connections until the server has made the new one.
+            for (int i = 0; i < 100 && (serverpacket.Server ?? oOld) == oOld; i++)
+                Thread.Sleep(100);
         }
 
         [Fact]
