@@ -44,7 +44,7 @@ namespace ClassNamedPipe
         public string Name = "";
         public NamedPipeClientStream Client = null;
         private ManualResetEvent TimeoutSend = new ManualResetEvent(false);
-        public byte[] dataBuffer = new byte[1024];
+        public byte[] dataBuffer = new byte[MAXBUF];
 
         private int LenghtEOM = 5;
 

@@ -174,7 +174,7 @@ namespace ClassNamedPipe
         public NamedPipeServerStream Server = null;
 
         public MemoryStream MS;
-        public byte[] dataBuffer = new byte[1000000];
+        public byte[] dataBuffer = new byte[MAXBUF];
         public const int MAXBUF = 1000000;
 
         public int _TimeStampSend;
