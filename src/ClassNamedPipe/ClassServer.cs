@@ -491,7 +491,6 @@ namespace ClassNamedPipe
                 Server.BeginWrite(EOF, 0, EOF.Length, new AsyncCallback(SendCallback), null);
                 TimeoutSend.WaitOne(TimeStampSend, false);
                 fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                long lenghtfile = fileStream.Length;
                 int nRead;
                 byte[] BufRead = new byte[1000];
                 while (true)
