@@ -9,7 +9,7 @@ namespace ProcessAgentHost
         bool IsProcessLog = true;
         string CurrentDate = "";
         string FileProcessLog="";
-        object WriteProcessLogAsync = new object();
+        object WriteProcessLogLock = new object();
 
         /// <summary>
         /// Запись в лог-файл
@@ -24,7 +24,7 @@ namespace ProcessAgentHost
                 int size = text.Length;
                 if (size > 2000)
                     size = 1900;
-                lock (WriteProcessLogAsync)
+                lock (WriteProcessLogLock)
                 {
                     if (CurrentDate != DateTime.Now.ToShortDateString())
                     {
